@@ -1,11 +1,11 @@
 namespace Updater
 {
 	using DataContractModels;
-	using HashZip.ZIPLib.Zip;
+	using Ionic.Zip;
 	using Localization;
 	using Models;
 	using Properties;
-	using Updater.Annotations;
+	using JetBrains.Annotations;
 	using Updater.UtillsClasses;
 	using System;
 	using System.Collections.Generic;
@@ -245,6 +245,7 @@ namespace Updater
 		/// </summary>
 		public MainWindow()
 		{
+			InitializeComponent();
 			ServicePointManager.Expect100Continue = true;
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;

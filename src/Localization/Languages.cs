@@ -1,0 +1,8 @@
+namespace Updater.Localization
+{
+	public enum Languages
+	{
+		Rus,
+		Eng
+	}
+}

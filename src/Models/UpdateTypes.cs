@@ -1,0 +1,8 @@
+namespace Updater.Models
+{
+	public enum UpdateTypes
+	{
+		Quick,
+		Full
+	}
+}
