@@ -252,6 +252,10 @@ namespace Updater
 			
 			
 			SetLanguage();
+			if (!string.IsNullOrEmpty(Settings.Default.SavePath))
+			{
+				SavePath = Settings.Default.SavePath;
+			}
 			CreateCommands();
 			DataContext = this;
 			Info = this._startText;
@@ -281,18 +285,26 @@ namespace Updater
 		{
 			Settings.Default.Lang = 0;
 			LangInfo.Lang = Languages.Rus;
-			OnPropertyChanged(nameof(Info));
+			OnPropertyChanged(string.Empty);
 		}
 
 		private void radioButton_ENG_Checked(object sender, RoutedEventArgs e)
 		{
 			Settings.Default.Lang = 1;
 			LangInfo.Lang = Languages.Eng;
-			OnPropertyChanged(nameof(Info));
+			OnPropertyChanged(string.Empty);
 		}
 
 		private void SetLanguage()
 		{
+			if (Settings.Default.Lang == 1)
+			{
+				EngRadio.IsChecked = true;
+			}
+			else
+			{
+				RusRadio.IsChecked = true;
+			}
 		}
 
 		private void CreatDesctopShortCut()
