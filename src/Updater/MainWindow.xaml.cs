@@ -39,6 +39,7 @@ namespace Updater
 		private bool _hasError;
 		private CancellationTokenSource _cts = new CancellationTokenSource();
 		private readonly UpdateConfig _updateConfig = new UpdateConfig();
+		private System.Windows.Forms.NotifyIcon _notifyIcon;
 
 		LocString _startText = new LocString("Готов к работе", "Ready to work");
 		LocString _initText = new LocString("Инициализация", "Initialization");
@@ -249,6 +250,7 @@ namespace Updater
 			ServicePointManager.Expect100Continue = true;
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
+			Application.Current.Exit += (s, e) => _notifyIcon?.Dispose();
 			
 			
 			SetLanguage();
@@ -312,6 +314,17 @@ namespace Updater
 		}
 		private void ShowStandardBalloon(double proc)
 		{
+			if (_notifyIcon == null)
+			{
+				_notifyIcon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Visible = true };
+				_notifyIcon.DoubleClick += (s, e) =>
+				{
+					OpenFromTrayCommand.Execute(null);
+					_notifyIcon.Dispose();
+					_notifyIcon = null;
+				};
+			}
+			_notifyIcon.ShowBalloonTip(3000, Title, string.Format("{0:0}%", proc), System.Windows.Forms.ToolTipIcon.Info);
 		}
 
 		/// <summary>
