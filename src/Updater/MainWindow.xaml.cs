@@ -859,11 +859,12 @@ namespace Updater
 					File.Delete(upd);
 				}
 
+				_updateConfig.UpdaterVersion = GetRemoteVersion(_updateConfig.PatchPath);
 				if (_updateConfig.UpdaterVersion > VERSION)
 				{
 					MessageBox.Show(this._selfUpdateStr.GetLocStr);
 
-					if (DownloadFile(_updateConfig.SelfUpdatePath, upd))
+					if (DownloadFile(_updateConfig.PatchPath, upd))
 					{
 						var exeName = Application.ResourceAssembly.GetName().Name + ".exe";
 						var curDir = Path.GetFileName(Assembly.GetEntryAssembly().Location);
