@@ -496,9 +496,9 @@ namespace Updater
 					_hasError = true;
 					Info = new LocString("Не удалось скачать " + childNode.Name, "Error download " + childNode.Name);
 					MessageBox.Show(Info.GetLocStr + "\n" + Environment.NewLine + "[" + e.Message + "]");
-					if (File.Exists(Path.Combine(childNode.SavePath, childNode.Name + ".zip")))
+					if (File.Exists(Path.Combine(SavePath, childNode.SavePath, childNode.Name + ".zip")))
 					{
-						File.Delete(Path.Combine(childNode.SavePath, childNode.Name + ".zip"));
+						File.Delete(Path.Combine(SavePath, childNode.SavePath, childNode.Name + ".zip"));
 					}
 				}
 			}
@@ -578,9 +578,9 @@ namespace Updater
 					_hasError = true;
 					Info = new LocString("Не удалось распаковать " + child.Name, "Error unpacking " + child.Name);
 					MessageBox.Show(Info.GetLocStr);
-					if (File.Exists(child.SavePath + child.Name + ".zip"))
+					if (File.Exists(Path.Combine(SavePath, child.SavePath, child.Name + ".zip")))
 					{
-						File.Delete(child.SavePath + child.Name + ".zip");
+						File.Delete(Path.Combine(SavePath, child.SavePath, child.Name + ".zip"));
 					}
 				}
 			}
@@ -632,9 +632,9 @@ namespace Updater
 			{
 				if (retry)
 				{
-					if (File.Exists(file.SavePath + file.Name + ".zip"))
+					if (File.Exists(savePath))
 					{
-						File.Delete(file.SavePath + file.Name + ".zip");
+						File.Delete(savePath);
 					}
 					Download(savePath, remotePath, file, token, false);
 					return;
