@@ -33,6 +33,8 @@ namespace Updater
 		private TaskCompletionSource<int> _tcsDownloadUnpucking = new TaskCompletionSource<int>();
 		private Queue<FileModel> _downloadQueue = new Queue<FileModel>();
 		private Queue<FileModel> _unpuckingQueue = new Queue<FileModel>();
+		// Очереди и флаги IsDownload/IsUnpacking меняются под этой блокировкой
+		private readonly object _queueLock = new object();
 		private string _updateUrl = "https://files.gameserver.example/patch/";
 		private string _savePath = AppDomain.CurrentDomain.BaseDirectory;
 		private bool _isLoading;
@@ -455,9 +457,18 @@ namespace Updater
 
 			IsDownload = true;
 
-			while (_downloadQueue.Any())
+			while (true)
 			{
-				var childNode = _downloadQueue.Dequeue();
+				FileModel childNode;
+				lock (_queueLock)
+				{
+					if (!_downloadQueue.Any())
+					{
+						IsDownload = false;
+						break;
+					}
+					childNode = _downloadQueue.Dequeue();
+				}
 				try
 				{
 					while (IsQuestion)
@@ -473,11 +484,14 @@ namespace Updater
 					token.ThrowIfCancellationRequested();
 
 					// To unpacking
-					_unpuckingQueue.Enqueue(childNode);
-					if (!IsUnpacking)
+					lock (_queueLock)
 					{
-						IsUnpacking = true;
-						Task.Factory.StartNew(() => { UnpackingFiles(token); }, token);
+						_unpuckingQueue.Enqueue(childNode);
+						if (!IsUnpacking)
+						{
+							IsUnpacking = true;
+							Task.Factory.StartNew(() => { UnpackingFiles(token); }, token);
+						}
 					}
 
 				}
@@ -506,7 +520,6 @@ namespace Updater
 			aTimer.Stop();
 			DownloadSpeed = "";
 			aTimer.Dispose();
-			IsDownload = false;
 			TryFinish();
 		}
 
@@ -536,9 +549,18 @@ namespace Updater
 		private void UnpackingFiles(CancellationToken token)
 		{
 			IsUnpacking = true;
-			while (_unpuckingQueue.Any())
+			while (true)
 			{
-				var child = _unpuckingQueue.Dequeue();
+				FileModel child;
+				lock (_queueLock)
+				{
+					if (!_unpuckingQueue.Any())
+					{
+						IsUnpacking = false;
+						break;
+					}
+					child = _unpuckingQueue.Dequeue();
+				}
 				try
 				{
 					token.ThrowIfCancellationRequested();
@@ -559,11 +581,14 @@ namespace Updater
 					else
 					{
 						// добавить в очередь на скачивание
-						_downloadQueue.Enqueue(child);
-						if (!IsDownload)
+						lock (_queueLock)
 						{
-							IsDownload = true;
-							Task.Factory.StartNew(() => { DownloadFiles(token); }, token);
+							_downloadQueue.Enqueue(child);
+							if (!IsDownload)
+							{
+								IsDownload = true;
+								Task.Factory.StartNew(() => { DownloadFiles(token); }, token);
+							}
 						}
 					}
 				}
@@ -584,7 +609,6 @@ namespace Updater
 					}
 				}
 			}
-			IsUnpacking = false;
 			TryFinish();
 		}
 
