@@ -272,7 +272,7 @@ namespace Updater
 			
 			UpdateConfig config = new UpdateConfig()
 			{
-				UpdaterVersion = Convert.ToInt32(VERSION),
+				UpdaterVersion = VERSION,
 				SelfUpdatePath = "https://files.gameserver.example/patch/SyreRen.exe",
 				PatchPath = "https://files.gameserver.example/patch/",
 				UpdaterTitle = "Updater for Syrovik World",
@@ -500,7 +500,7 @@ namespace Updater
 					this._tcsDownloadUnpucking.TrySetResult(0);
 					IsDownload = false;
 					aTimer.Stop();
-					DownloadSpeed = DownloadSpeed = "";
+					DownloadSpeed = "";
 
 					aTimer.Dispose();
 					return;
@@ -794,7 +794,7 @@ namespace Updater
 			var path = GetCurrentGamePath();
 
 			// проверка существования файла
-			if ((File.Exists(path + @"\l2.exe")) == false)
+			if (!File.Exists(path + @"\l2.exe"))
 			{
 				MessageBox.Show("Not found l2.exe");
 				return;
@@ -854,7 +854,7 @@ namespace Updater
 
 		public string GetPatchPath()
 		{
-			return Path.Combine(new string[] {_updateConfig.PatchPath});
+			return Path.Combine(_updateConfig.PatchPath);
 		}
 
 		/// <summary>
