@@ -371,7 +371,7 @@ namespace Updater
 			this._updateUrl = updateUrl;
 			ProgressFull = 0;
 			Info = this._initText;
-			var _rootPath = this.SavePath;
+			var rootPath = this.SavePath;
 			ProgressFull += 2;
 			Info = this._getUpdateInfo;
 			var updateInfo = DownloadUtills.GetUpdateInfo(this._updateUrl);
@@ -382,11 +382,11 @@ namespace Updater
 
 			Info = this._createFolders;
 			// Create Folders
-			FolderUtills.CheckOrCreateFolders(folder, _rootPath);
+			FolderUtills.CheckOrCreateFolders(folder, rootPath);
 			token.ThrowIfCancellationRequested();
 			ProgressFull += 3;
 			Info = this._checkFiles;
-			var fileForUpdate = CheckFilesAsync(allFiles, _rootPath, type, token);
+			var fileForUpdate = CheckFiles(allFiles, rootPath, type, token);
 			token.ThrowIfCancellationRequested();
 			if (fileForUpdate.Any())
 			{
@@ -405,7 +405,7 @@ namespace Updater
 		/// <param name="files">Пути что бы все проверить</param>
 		/// <param name="rootPath">Папка которую проверяем</param>
 		/// <returns>Возвращает список файлов для обновления</returns>
-		public FileModel[] CheckFilesAsync(IEnumerable<FileModel> files, string rootPath, UpdateTypes type, CancellationToken token)
+		public FileModel[] CheckFiles(IEnumerable<FileModel> files, string rootPath, UpdateTypes type, CancellationToken token)
 		{
 			MaxProgressFull = files.Count();
 			ProgressFull = 0;
@@ -532,15 +532,15 @@ namespace Updater
 
 			aTimer.Elapsed += (a, b) =>
 			{
-				ulong totalBytesReceivedDelta = allBytes;
+				ulong totalBytesReceived = allBytes;
 
 				//Work out how many bytes of data have been downloaded since the last event was fired
-				ulong bytesDeltaSinceLastTick = totalBytesReceivedDelta - bytesReceivedAtLastTick;
+				ulong bytesDeltaSinceLastTick = totalBytesReceived - bytesReceivedAtLastTick;
 
 				//Show the result in the UI
 				DownloadSpeed = string.Format("{0:0.00} Мb/s", bytesDeltaSinceLastTick / 1024.0 / 1024.0);
 				//Store the current value of bytes received, so we can work out how quickly data streaming in next time
-				bytesReceivedAtLastTick = totalBytesReceivedDelta;
+				bytesReceivedAtLastTick = totalBytesReceived;
 
 			};
 			return aTimer;
@@ -617,25 +617,25 @@ namespace Updater
 			// Retry
 			try
 			{
-				long FROM = 0;
-				HttpWebRequest requestFileSize = (HttpWebRequest)WebRequest.Create(remotePath);
-				requestFileSize.Credentials = CredentialCache.DefaultCredentials;
+				long offset = 0;
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(remotePath);
+				request.Credentials = CredentialCache.DefaultCredentials;
 				if (File.Exists(savePath))
 				{
-					FROM = new FileInfo(savePath).Length;
+					offset = new FileInfo(savePath).Length;
 				}
-				requestFileSize.AddRange(FROM);
-				using (HttpWebResponse httpWebResponse = (HttpWebResponse)requestFileSize.GetResponse())
+				request.AddRange(offset);
+				using (HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse())
 				{
 					using (Stream inputStream = httpWebResponse.GetResponseStream())
 					{
 
 						long fileSize = httpWebResponse.ContentLength;
-						using (FileStream outputStream = FROM == 0 ? new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None) : new FileStream(savePath, FileMode.Append, FileAccess.Write, FileShare.None))
+						using (FileStream outputStream = offset == 0 ? new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None) : new FileStream(savePath, FileMode.Append, FileAccess.Write, FileShare.None))
 						{
 							byte[] buffer = new byte[2048];
 							int bytesRead;
-							this.MaxProgressFile = fileSize + FROM;
+							this.MaxProgressFile = fileSize + offset;
 
 							while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) > 0)
 							{
