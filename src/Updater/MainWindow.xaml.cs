@@ -270,7 +270,7 @@ namespace Updater
 		private UpdateConfig GetUpdateConfig()
 		{
 			
-			UpdateConfig config = new UpdateConfig()
+			return new UpdateConfig()
 			{
 				UpdaterVersion = VERSION,
 				SelfUpdatePath = "https://files.gameserver.example/patch/SyreRen.exe",
@@ -282,7 +282,6 @@ namespace Updater
 				DiscordLink = "https://discord.gg/INVITE_CODE", 
 				SupportLink = "https://discord.gg/INVITE_CODE"
 			};
-			return config;
 		}
 
 		private void radioButton_RUS_Checked(object sender, RoutedEventArgs e)
